@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+public class ServerAdminTests
+{
+    [Theory]
+    [InlineData(12, "@@@@@@@@@@@@git end", 1)]
+    [InlineData(6, "Start Server Restart", 2)]
+    public async Task StartsBacksUpAndRestartsAtSix(int hour, string waitFor, int starts)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var save = Path.Combine(dir, "save");
+        Git(dir, "init --bare remote.git");
+        Git(dir, "clone remote.git save");
+        Git(save, "config user.name Admin");
+        Git(save, "config user.email admin@example.com");
+        File.CreateSymbolicLink(Path.Combine(save, @"..\Binaries\Win64\PalServer-Win64-Test-Cmd.exe"),
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/PalServer-Win64-Test-Cmd.exe")));
+
+        var start = new ProcessStartInfo("dotnet", typeof(ServerAdmin).Assembly.Location) { WorkingDirectory = save, RedirectStandardOutput = true };
+        int offset = ((hour - DateTime.UtcNow.Hour) % 24 + 24) % 24;
+        if (offset > 12) offset -= 24;
+        start.Environment["TZ"] = offset > 0 ? $"Etc/GMT-{offset}" : $"Etc/GMT+{-offset}";
+        using var p = Process.Start(start);
+        try
+        {
+            var output = "";
+            var read = Task.Run(() =>
+            {
+                string line;
+                while ((line = p.StandardOutput.ReadLine()) != null && !(output += line + "\n").Contains(waitFor)) { }
+            });
+            await read.WaitAsync(TimeSpan.FromSeconds(60));
+            var log = Path.Combine(save, "palserver.log");
+            for (int i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++) Thread.Sleep(100);
+
+            Assert.Matches(@"git begin\n[\s\S]*new branch[\s\S]*git end", output);
+            Assert.Contains("palserver.log", Git(dir, "--git-dir remote.git ls-tree -r --name-only HEAD"));
+            var lines = File.ReadAllLines(log);
+            Assert.Equal(starts, lines.Length);
+            Assert.All(lines, l => Assert.EndsWith(" port=8211 players=32 EpicApp=PalServer -useperfthreads -NoAsyncLoadingThread -UseMultithreadForDS -ServerName=BelveRo", l));
+        }
+        finally
+        {
+            p.Kill(true);
+        }
+    }
+
+    private static string Git(string dir, string arguments)
+    {
+        var p = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = dir, RedirectStandardOutput = true });
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+}
