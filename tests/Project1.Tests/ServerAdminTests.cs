@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -32,11 +31,11 @@ public class ServerAdminTests
             var read = Task.Run(() =>
             {
                 string line;
-                while ((line = p.StandardOutput.ReadLine()) != null && !(output += line + "\n").Contains(waitFor)) { }
+                while (!output.Contains(waitFor) && (line = p.StandardOutput.ReadLine()) != null) output += line + "\n";
             });
             await read.WaitAsync(TimeSpan.FromSeconds(60));
             var log = Path.Combine(save, "palserver.log");
-            for (int i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++) Thread.Sleep(100);
+            for (int i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++) await Task.Delay(100);
 
             Assert.Matches(@"git begin\n[\s\S]*new branch[\s\S]*git end", output);
             Assert.Contains("palserver.log", Git(dir, "--git-dir remote.git ls-tree -r --name-only HEAD"));
