@@ -30,7 +30,7 @@ public static class ServerAdmin
             // 定时读档（提交数据
             var now = DateTime.Now;
             var m_push = now - _lastSaveTime;
-            if ((m_push.Days > 0) || (m_push.TotalHours > RestartInterval))
+            if ((m_push.Days > 0) || (m_push.TotalHours > RestartInterval) || (now.Hour == 6 && _lastSaveTime.Hour != 6))
             {
                 _lastSaveTime = now;
                 
@@ -80,8 +80,9 @@ public static class ServerAdmin
         p.StartInfo.UseShellExecute = false;
         p.Start();
 
+        var standardOutput = p.StandardOutput.ReadToEndAsync();
         var errorOutput = p.StandardError.ReadToEnd();
-        output = p.StandardOutput.ReadToEnd() + errorOutput;
+        output = standardOutput.Result + errorOutput;
         p.WaitForExit();
 
         if (!string.IsNullOrEmpty(errorOutput))

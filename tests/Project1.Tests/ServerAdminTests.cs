@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -7,9 +8,11 @@ using Xunit;
 public class ServerAdminTests
 {
     [Theory]
-    [InlineData(12, "@@@@@@@@@@@@git end", 1)]
-    [InlineData(6, "Start Server Restart", 2)]
-    public async Task StartsBacksUpAndRestartsAtSix(int hour, string waitFor, int starts)
+    [InlineData("12:00", "@@@@@@@@@@@@git end", 1, 0)]
+    [InlineData("12:00", "@@@@@@@@@@@@git end", 1, 3000)]
+    [InlineData("06:00", "Start Server Restart", 2, 0)]
+    [InlineData("05:59", "Start Server Restart", 2, 0)]
+    public async Task StartsBacksUpAndRestartsAtSix(string time, string waitFor, int starts, int files)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var save = Path.Combine(dir, "save");
@@ -19,11 +22,19 @@ public class ServerAdminTests
         Git(save, "config user.email admin@example.com");
         File.CreateSymbolicLink(Path.Combine(save, @"..\Binaries\Win64\PalServer-Win64-Test-Cmd.exe"),
             Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/PalServer-Win64-Test-Cmd.exe")));
+        for (int i = 0; i < files; i++) File.WriteAllText(Path.Combine(save, $"save{i}.sav"), "");
 
         var start = new ProcessStartInfo("dotnet", typeof(ServerAdmin).Assembly.Location) { WorkingDirectory = save, RedirectStandardOutput = true };
-        int offset = ((hour - DateTime.UtcNow.Hour) % 24 + 24) % 24;
-        if (offset > 12) offset -= 24;
-        start.Environment["TZ"] = offset > 0 ? $"Etc/GMT-{offset}" : $"Etc/GMT+{-offset}";
+        int offset = (((int)TimeSpan.Parse(time).TotalMinutes - (int)DateTime.UtcNow.TimeOfDay.TotalMinutes) % 1440 + 1440) % 1440;
+        if (offset > 720) offset -= 1440;
+        // A zone file whose one offset puts the program's clock at the case's time
+        var zone = new byte[54];
+        "TZif"u8.CopyTo(zone);
+        zone[39] = 1;
+        zone[43] = 4;
+        BinaryPrimitives.WriteInt32BigEndian(zone.AsSpan(44), offset * 60);
+        File.WriteAllBytes(Path.Combine(dir, "zone"), zone);
+        start.Environment["TZ"] = Path.Combine(dir, "zone");
         using var p = Process.Start(start);
         try
         {
@@ -33,7 +44,7 @@ public class ServerAdminTests
                 string line;
                 while (!output.Contains(waitFor) && (line = p.StandardOutput.ReadLine()) != null) output += line + "\n";
             });
-            await read.WaitAsync(TimeSpan.FromSeconds(60));
+            await read.WaitAsync(TimeSpan.FromSeconds(90));
             var log = Path.Combine(save, "palserver.log");
             for (int i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++) await Task.Delay(100);
 
