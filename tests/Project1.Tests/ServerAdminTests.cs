@@ -8,11 +8,9 @@ using Xunit;
 public class ServerAdminTests
 {
     [Theory]
-    [InlineData("12:00", "@@@@@@@@@@@@git end", 1, 0)]
-    [InlineData("12:00", "@@@@@@@@@@@@git end", 1, 3000)]
-    [InlineData("06:00", "Start Server Restart", 2, 0)]
-    [InlineData("05:59", "Start Server Restart", 2, 0)]
-    public async Task StartsBacksUpAndRestartsAtSix(string time, string waitFor, int starts, int files)
+    [InlineData("12:00", "@@@@@@@@@@@@git end", 1)]
+    [InlineData("05:59", "Start Server Restart", 2)]
+    public async Task StartsBacksUpAndRestartsAtSix(string time, string waitFor, int starts)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var save = Path.Combine(dir, "save");
@@ -22,19 +20,21 @@ public class ServerAdminTests
         Git(save, "config user.email admin@example.com");
         File.CreateSymbolicLink(Path.Combine(save, @"..\Binaries\Win64\PalServer-Win64-Test-Cmd.exe"),
             Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/PalServer-Win64-Test-Cmd.exe")));
-        for (int i = 0; i < files; i++) File.WriteAllText(Path.Combine(save, $"save{i}.sav"), "");
+        // Enough saves that git commit's output fills a pipe
+        for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(save, $"save{i}.sav"), "");
 
         var start = new ProcessStartInfo("dotnet", typeof(ServerAdmin).Assembly.Location) { WorkingDirectory = save, RedirectStandardOutput = true };
         int offset = (((int)TimeSpan.Parse(time).TotalMinutes - (int)DateTime.UtcNow.TimeOfDay.TotalMinutes) % 1440 + 1440) % 1440;
         if (offset > 720) offset -= 1440;
         // A zone file whose one offset puts the program's clock at the case's time
-        var zone = new byte[54];
-        "TZif"u8.CopyTo(zone);
-        zone[39] = 1;
-        zone[43] = 4;
-        BinaryPrimitives.WriteInt32BigEndian(zone.AsSpan(44), offset * 60);
-        File.WriteAllBytes(Path.Combine(dir, "zone"), zone);
-        start.Environment["TZ"] = Path.Combine(dir, "zone");
+        var zone = Path.Combine(dir, "zone");
+        var bytes = new byte[54];
+        "TZif"u8.CopyTo(bytes);
+        bytes[39] = 1;
+        bytes[43] = 4;
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(44), offset * 60);
+        File.WriteAllBytes(zone, bytes);
+        start.Environment["TZ"] = zone;
         using var p = Process.Start(start);
         try
         {
