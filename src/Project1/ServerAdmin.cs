@@ -5,7 +5,7 @@ using System.Threading;
 public static class ServerAdmin
 {
 
-    private const int RestartInterval = 3; // Interval for git push in hours
+    private const int PushInterval = 3; // Interval for git push in hours
     private const string ServerFileName = @"..\Binaries\Win64\PalServer-Win64-Test-Cmd.exe";
     private const string Arguments = "port=8211 players=32 EpicApp=PalServer -useperfthreads -NoAsyncLoadingThread -UseMultithreadForDS  -ServerName=\"BelveRo\"";
     private static DateTime _lastSaveTime = new DateTime(2024, 1, 24);
@@ -30,7 +30,7 @@ public static class ServerAdmin
             // 定时读档（提交数据
             var now = DateTime.Now;
             var m_push = now - _lastSaveTime;
-            if ((m_push.Days > 0) || (m_push.TotalHours > RestartInterval) || (now.Hour == 6 && _lastSaveTime.Hour != 6))
+            if ((m_push.Days > 0) || (m_push.TotalHours > PushInterval) || (now.Hour == 6 && _lastSaveTime.Hour != 6))
             {
                 _lastSaveTime = now;
                 
