@@ -29,8 +29,8 @@ public static class ServerAdmin
 
             // 定时读档（提交数据
             var now = DateTime.Now;
-            var m_push = now - _lastSaveTime;
-            if ((m_push.Days > 0) || (m_push.TotalHours > PushInterval) || (now.Hour == 6 && _lastSaveTime.Hour != 6))
+            var sinceLastSave = now - _lastSaveTime;
+            if ((sinceLastSave.Days > 0) || (sinceLastSave.TotalHours > PushInterval) || (now.Hour == 6 && _lastSaveTime.Hour != 6))
             {
                 _lastSaveTime = now;
                 
