@@ -39,12 +39,11 @@ public class ServerAdminTests
         try
         {
             var output = "";
-            var read = Task.Run(() =>
+            await Task.Run(() =>
             {
                 string line;
                 while (!output.Contains(waitFor) && (line = p.StandardOutput.ReadLine()) != null) output += line + "\n";
-            });
-            await read.WaitAsync(TimeSpan.FromSeconds(90));
+            }).WaitAsync(TimeSpan.FromSeconds(90));
             var log = Path.Combine(save, "palserver.log");
             for (int i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++) await Task.Delay(100);
 
